@@ -19,5 +19,19 @@ AssemblyUpdater.Extensions
 		{
 			return ((MethodDefinition)self.Parent.Data).Body;
 		}
+
+		/// <summary>
+		/// Names the nearest method, field, property or type up the context chain.
+		/// </summary>
+		public static string ReferenceSiteDetails(this Context self)
+		{
+			for (var context = self; context != null; context = context.Parent)
+			{
+				if (context.Data is IMemberDefinition member)
+					return member.FullName;
+			}
+
+			return null;
+		}
 	}
 }

@@ -214,7 +214,7 @@ AssemblyUpdater.Steps
 		{
 			for (var i = 0; i < genericParameter.Constraints.Count; i++)
 			{
-				var matchConfig = MatchingConfigurationFor(genericParameter.Constraints[i]);
+				var matchConfig = MatchingConfigurationFor(genericParameter.Constraints[i].ConstraintType);
 				if (matchConfig == null)
 					continue;
 
@@ -222,9 +222,9 @@ AssemblyUpdater.Steps
 				var localConfig = matchConfig;
 				ApplyUpdateIfNotInVerifyMode(() =>
 				{
-					var newGenericConstraint = ApplyTypeReferenceUpdating(localConfig, genericParameter.Constraints[currentIndex]);
-					updateContext.Listener.Log(LogLevel.Verbose, "Type reference '{0}' replaced with '{1}' in generic constraint of '{2}'.", genericParameter.Constraints[currentIndex].FullName, newGenericConstraint.FullName, genericParameter.Owner.HumanReadableName());
-					genericParameter.Constraints[currentIndex] = newGenericConstraint;
+					var newGenericConstraint = ApplyTypeReferenceUpdating(localConfig, genericParameter.Constraints[currentIndex].ConstraintType);
+					updateContext.Listener.Log(LogLevel.Verbose, "Type reference '{0}' replaced with '{1}' in generic constraint of '{2}'.", genericParameter.Constraints[currentIndex].ConstraintType.FullName, newGenericConstraint.FullName, genericParameter.Owner.HumanReadableName());
+					genericParameter.Constraints[currentIndex].ConstraintType = newGenericConstraint;
 				}, matchConfig.ForceUpdateRound);
 			}
 		}

@@ -1,0 +1,8 @@
+namespace APIUpdater.Framework.Log
+{
+	public enum LogLevel
+	{
+		Verbose,
+		Important
+	}
+}

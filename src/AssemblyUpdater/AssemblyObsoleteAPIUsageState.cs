@@ -1,0 +1,9 @@
+namespace AssemblyUpdater
+{
+	public enum AssemblyObsoleteAPIUsageState
+	{
+		NoReferencesToAssembliesWithUpdaterConfig,
+		AlreadyUpdated,
+		RequiresUpdating
+	}
+}
