@@ -285,6 +285,7 @@ AssemblyUpdater.Steps
 				return null;
 
 			var xr = type.AsReferenceSpec();
+			var referencedSpec = xr;
 
 			var old = xr;
 
@@ -301,7 +302,7 @@ AssemblyUpdater.Steps
 					old.DeclaringType = null;
 					// For a nested match a rule is built on the fly, e.g. with rule A→B and type
 					// A/Inner the rule becomes A/Inner→B/Inner.
-					return originalType == type ? matchingConfig : new TypeReferenceUpdateConfig (Concat (matchingConfig.Source, old), Concat (matchingConfig.Target, old));
+					return originalType == type ? matchingConfig : new TypeReferenceUpdateConfig (Concat (matchingConfig.Source, referencedSpec), Concat (matchingConfig.Target, referencedSpec));
 				}
 
 				type = type.DeclaringType;

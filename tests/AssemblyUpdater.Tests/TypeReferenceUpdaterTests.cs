@@ -31,6 +31,14 @@ namespace AssemblyUpdater.Tests
 		}
 
 		[Fact]
+		public void DoublyNestedReferenceKeepsItsWholeChain()
+		{
+			var derived = Update("Widget").Assembly.MainModule.GetType("Client.Derived");
+
+			Assert.Equal("New.Ns.Widget/Part/Piece", derived.Fields.Single(field => field.Name == "Piece").FieldType.FullName);
+		}
+
+		[Fact]
 		public void VerifyModeAppliesOnlyForcedRulesAndReportsTheRest()
 		{
 			var verified = Update("Widget", verifyMode: true);

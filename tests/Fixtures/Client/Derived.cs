@@ -26,6 +26,7 @@ namespace Client
 		public Widget[] Array;
 		public List<Widget> List;
 		public Widget.Part Part;
+		public Widget.Part.Piece Piece;
 
 		public Widget Property { get; set; }
 
