@@ -41,9 +41,8 @@ AssemblyUpdater.Extensions
 
 		static string MakeTypeName(MetadataReader reader, StringHandle namespaceHandle, StringHandle typeNameHandle)
 		{
-			// Always joins with a dot, so a type with an empty namespace comes out with a leading
-			// ".".
-			return reader.GetString(namespaceHandle) + "." + reader.GetString(typeNameHandle);
+			var namespaceName = reader.GetString(namespaceHandle);
+			return namespaceName.Length == 0 ? reader.GetString(typeNameHandle) : namespaceName + "." + reader.GetString(typeNameHandle);
 		}
 	}
 }

@@ -32,6 +32,7 @@ namespace AssemblyUpdater.Tests
 
 				Assert.Contains("UnityEngine.UnityAPICompatibilityVersionAttribute", names);
 				Assert.Contains("System.Runtime.Versioning.TargetFrameworkAttribute", names);
+				Assert.Contains("GlobalAttribute", names);
 			}
 		}
 	}

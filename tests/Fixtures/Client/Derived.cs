@@ -3,6 +3,11 @@ using System.Collections.Generic;
 using Old.Ns;
 
 [assembly: UnityEngine.UnityAPICompatibilityVersion("1.0", true)]
+[assembly: Global]
+
+public class GlobalAttribute : Attribute
+{
+}
 
 namespace UnityEngine
 {
