@@ -140,9 +140,9 @@ AssemblyUpdater.Steps
 				var localConfig = matchConfig;
 				ApplyUpdateIfNotInVerifyMode (() =>
 				{
-					TypeReference updatedMethodReference = ApplyTypeReferenceUpdating (localConfig, methodReference.ReturnType);
-					updateContext.Listener.Log(LogLevel.Verbose, "Type reference '{0}' replaced with '{1}' as return type of '{2}' in '{3}'.", methodReference.ReturnType.FullName, updatedMethodReference.FullName, methodReference, context.ReferenceSiteDetails());
-					methodReference.ReturnType = updatedMethodReference;
+					TypeReference updatedReturnType = ApplyTypeReferenceUpdating (localConfig, methodReference.ReturnType);
+					updateContext.Listener.Log(LogLevel.Verbose, "Type reference '{0}' replaced with '{1}' as return type of '{2}' in '{3}'.", methodReference.ReturnType.FullName, updatedReturnType.FullName, methodReference, context.ReferenceSiteDetails());
+					methodReference.ReturnType = updatedReturnType;
 				}, matchConfig.ForceUpdateRound);
 			}
 
@@ -151,9 +151,9 @@ AssemblyUpdater.Steps
 			{
 				ApplyUpdateIfNotInVerifyMode (() => 
 				{
-					TypeReference updatedMethodReference = ApplyTypeReferenceUpdating (matchConfig, methodReference.DeclaringType);
-					updateContext.Listener.Log(LogLevel.Verbose, "Type reference '{0}' replaced with '{1}' as the declaring type of '{2}' in '{3}'.", methodReference.DeclaringType.FullName, updatedMethodReference.FullName, methodReference, context.ReferenceSiteDetails());
-					methodReference.DeclaringType = updatedMethodReference;
+					TypeReference updatedDeclaringType = ApplyTypeReferenceUpdating (matchConfig, methodReference.DeclaringType);
+					updateContext.Listener.Log(LogLevel.Verbose, "Type reference '{0}' replaced with '{1}' as the declaring type of '{2}' in '{3}'.", methodReference.DeclaringType.FullName, updatedDeclaringType.FullName, methodReference, context.ReferenceSiteDetails());
+					methodReference.DeclaringType = updatedDeclaringType;
 				}, matchConfig.ForceUpdateRound);
 			}
 
@@ -219,10 +219,9 @@ AssemblyUpdater.Steps
 					continue;
 
 				var currentIndex = i;
-				var localConfig = matchConfig;
 				ApplyUpdateIfNotInVerifyMode(() =>
 				{
-					var newGenericConstraint = ApplyTypeReferenceUpdating(localConfig, genericParameter.Constraints[currentIndex].ConstraintType);
+					var newGenericConstraint = ApplyTypeReferenceUpdating(matchConfig, genericParameter.Constraints[currentIndex].ConstraintType);
 					updateContext.Listener.Log(LogLevel.Verbose, "Type reference '{0}' replaced with '{1}' in generic constraint of '{2}'.", genericParameter.Constraints[currentIndex].ConstraintType.FullName, newGenericConstraint.FullName, genericParameter.Owner.HumanReadableName());
 					genericParameter.Constraints[currentIndex].ConstraintType = newGenericConstraint;
 				}, matchConfig.ForceUpdateRound);
@@ -253,11 +252,9 @@ AssemblyUpdater.Steps
 
 		TypeReference ApplyTypeReferenceUpdating(TypeReferenceUpdateConfig config, TypeReference typeReference)
 		{
-			var targetType = config.Target;
-
 			// The scope comes from the target spec together with the original reference's scope,
 			// so the new reference resolves in the right assembly.
-			var newScope = ResolveResolvingScope(targetType, typeReference.Scope);
+			var newScope = ResolveResolvingScope(config.Target, typeReference.Scope);
 
 			var newTypeReference = config.Target.AsTypeReference(typeReference.Module, newScope);
 
@@ -284,30 +281,30 @@ AssemblyUpdater.Steps
 			if (type == null)
 				return null;
 
-			var xr = type.AsReferenceSpec();
-			var referencedSpec = xr;
+			var currentSpec = type.AsReferenceSpec();
+			var referencedSpec = currentSpec;
 
-			var old = xr;
+			var nestedSpec = currentSpec;
 
 			var originalType = type;
 			while (type != null)
 			{
 				// SingleOrDefault throws when two rules match the same spec, so the rule set may
 				// hold at most one rule per source type.
-				var matchingConfig = updateContext.Configuration.TypesToReplace.SingleOrDefault(c => c.Source.Matches(xr));
+				var matchingConfig = updateContext.Configuration.TypesToReplace.SingleOrDefault(c => c.Source.Matches(currentSpec));
 				if (matchingConfig != null)
 				{   
 					// Detaches the nested remainder from the matched outer spec before it is
 					// grafted onto the rule's source and target.
-					old.DeclaringType = null;
+					nestedSpec.DeclaringType = null;
 					// For a nested match a rule is built on the fly, e.g. with rule A→B and type
 					// A/Inner the rule becomes A/Inner→B/Inner.
 					return originalType == type ? matchingConfig : new TypeReferenceUpdateConfig (Concat (matchingConfig.Source, referencedSpec), Concat (matchingConfig.Target, referencedSpec));
 				}
 
 				type = type.DeclaringType;
-				old = xr;
-				xr = xr.DeclaringType;
+				nestedSpec = currentSpec;
+				currentSpec = currentSpec.DeclaringType;
 			}
 
 			return null;
