@@ -34,9 +34,9 @@ namespace AssemblyUpdater.Extensions
         {
             // The assembly is disposed after the check, so the returned state is all the caller
             // keeps from it.
-            using (var stringAssembly = AssemblyDefinition.ReadAssembly(assemblyPath))
+            using (var assembly = AssemblyDefinition.ReadAssembly(assemblyPath))
             {
-                return IsPotentialCandidateForUpdating(stringAssembly, version, extraAssemblyConfigurationPaths);
+                return IsPotentialCandidateForUpdating(assembly, version, extraAssemblyConfigurationPaths);
             }
         }
 
@@ -74,11 +74,10 @@ namespace AssemblyUpdater.Extensions
         }
         public static IList<string> ReferencedAssembliesWithUpdatedAPIs(this AssemblyDefinition assembly, IEnumerable<string> configurationProviders)
         {
-            var allProviders = configurationProviders;
             var references = assembly.Modules.SelectMany(m => m.AssemblyReferences).Select(assemblyRef => assemblyRef.Name);
             // Providers are matched to references by file name without extension, e.g.
             // "Foo.Bar.dll" matches a reference named "Foo.Bar".
-            return allProviders.Where(candidate => references.Contains(Path.GetFileNameWithoutExtension(candidate))).ToList();
+            return configurationProviders.Where(candidate => references.Contains(Path.GetFileNameWithoutExtension(candidate))).ToList();
         }
 
         /// <summary>
