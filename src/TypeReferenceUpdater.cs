@@ -298,8 +298,8 @@ AssemblyUpdater.Steps
 					// grafted onto the rule's source and target.
 					nestedSpec.DeclaringType = null;
 					// For a nested match a rule is built on the fly, e.g. with rule A→B and type
-					// A/Inner the rule becomes A/Inner→B/Inner.
-					return originalType == type ? matchingConfig : new TypeReferenceUpdateConfig (Concat (matchingConfig.Source, referencedSpec), Concat (matchingConfig.Target, referencedSpec));
+					// A/Inner the rule becomes A/Inner→B/Inner, forced when A→B is.
+					return originalType == type ? matchingConfig : new TypeReferenceUpdateConfig (Concat (matchingConfig.Source, referencedSpec), Concat (matchingConfig.Target, referencedSpec)) { ForceUpdateRound = matchingConfig.ForceUpdateRound };
 				}
 
 				type = type.DeclaringType;

@@ -47,6 +47,7 @@ namespace AssemblyUpdater.Tests
 
 			var forced = Update("Widget", verifyMode: true, forceUpdateRound: true);
 			Assert.Equal("New.Ns.Widget", forced.Assembly.MainModule.GetType("Client.Derived").BaseType.FullName);
+			Assert.Equal("New.Ns.Widget/Part", forced.Assembly.MainModule.GetType("Client.Derived").Fields.Single(field => field.Name == "Part").FieldType.FullName);
 		}
 
 		[Fact]
